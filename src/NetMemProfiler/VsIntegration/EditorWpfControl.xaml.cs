@@ -1,4 +1,3 @@
-using DevExpress.Xpf.Editors.Settings;
 using System;
 using System.IO;
 using System.Windows;

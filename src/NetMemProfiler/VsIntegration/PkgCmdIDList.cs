@@ -1,4 +1,3 @@
-using Microsoft.VsSDK.Integration.VSPackageConstants;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;

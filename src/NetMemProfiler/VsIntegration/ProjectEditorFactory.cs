@@ -2,7 +2,6 @@ using System;
 
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Microsoft.VsSDK.Integration.VSPackageConstants;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -11,7 +10,6 @@ using OleInterop = Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.OLE.Interop;
 
 using GaltaVan.Diagnostics;
-using GaltaVan.NetMemProfiler.XmlElements;
 
 namespace GaltaVan.NetMemProfiler.VsIntegration
 {

@@ -8,7 +8,6 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 
-using GaltaVan.ComponentModel;
 using GaltaVan.Diagnostics;
 using GaltaVan.Profiler;
 using GaltaVan.Profiler.Settings;

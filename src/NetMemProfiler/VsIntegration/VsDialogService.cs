@@ -5,6 +5,7 @@ using GaltaVan.Services;
 using System;
 using System.Windows;
 using System.Windows.Forms;
+using DialogResult = System.Windows.Forms.DialogResult;
 
 namespace GaltaVan.NetMemProfiler.VsIntegration
 {

@@ -25,7 +25,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
     using GaltaVan.NetMemProfiler.ViewModels;
     using GaltaVan.Profiler;
     using GaltaVan.Profiler.Memory;
-    using GaltaVan.Profiler.Memory.Presenters;
     using GaltaVan.Profiler.Presenters;
     using GaltaVan.Profiler.RealTime.Presenters;
     using GaltaVan.Profiler.Remote;

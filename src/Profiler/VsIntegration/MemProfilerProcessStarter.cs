@@ -12,7 +12,6 @@ using GaltaVan.NetMemProfiler.VsIntegration;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
-using GaltaVan.WinInterop.UserInput;
 using GaltaVan.Profiler;
 
 namespace GaltaVan.Profiler.VsIntegration

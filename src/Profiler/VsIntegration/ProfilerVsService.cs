@@ -2,9 +2,6 @@ using GaltaVan.NetMemProfiler.Presenters;
 using GaltaVan.NetMemProfiler.VsIntegration;
 using GaltaVan.Profiler.RealTime.Presenters;
 using GaltaVan.Profiler;
-using GaltaVan.Profiler.NetProfCore;
-using GaltaVan.NetMemProfiler.Memory;
-using GaltaVan.NetMemProfiler.Sampling;
 using GaltaVan.Diagnostics;
 using GaltaVan.Threading;
 

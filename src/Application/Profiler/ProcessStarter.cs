@@ -1,0 +1,325 @@
+using System;
+using System.Collections.Specialized;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+using GaltaVan.Diagnostics;
+using GaltaVan.Threading;
+
+namespace GaltaVan.Profiler
+{
+    public enum ProcessType
+    {
+        CSharp,
+        Browser
+    }
+
+    public enum ProcessClassification
+    {
+        Application,
+        WebServerProcess,
+        WorkerProcess
+    }
+
+    /// <summary>
+    /// Launches processes for a session in its own way, e.g. under a debugger.
+    /// </summary>
+    public abstract class CustomProcessStarter
+    {
+        /// <summary>
+        /// Launches a prepared start whose environment must also hold every variable in
+        /// profilerEnvironment; returns the started process.
+        /// </summary>
+        public abstract ProcessInfo StartProcess(ProcessStartInfo startInfo, StringDictionary profilerEnvironment);
+    }
+
+    public interface IProcessStarterFactory
+    {
+        ProcessStarter Create(ProfileProcessStartInfo startInfo);
+    }
+
+    public class StandardProcessStarterFactory : IProcessStarterFactory
+    {
+        public virtual ProcessStarter Create(ProfileProcessStartInfo startInfo)
+        {
+            return new StandardProcessStarter(startInfo);
+        }
+    }
+
+    /// <summary>
+    /// One start of a process for a session: hands out the profiler environment and records the
+    /// process that was started.
+    /// </summary>
+    public sealed class StartProcessContext : IDisposable
+    {
+        private static readonly ILogger dbgLogger = LoggerManager.GetLogger("GaltaVan.Profiler.StartProcessContext");
+
+        private readonly ProcessStarter starter;
+        private readonly bool reportFailure;
+        private bool started;
+        private bool aborted;
+
+        internal StartProcessContext(ProcessStarter starter, bool reportFailure)
+        {
+            this.starter = starter;
+            this.reportFailure = reportFailure;
+        }
+
+        public StringDictionary GetProfilerEnvironment()
+        {
+            return starter.Session.GetProfilerEnvironment(starter.StartInfo);
+        }
+
+        /// <summary>
+        /// Adds the started process to the session; null means no process could be found.
+        /// </summary>
+        public void NotifyStarted(ProcessInfo processInfo)
+        {
+            NotifyStarted(processInfo, ProcessType.CSharp);
+        }
+
+        internal void NotifyStarted(ProcessInfo processInfo, ProcessType processType)
+        {
+            if (processInfo == null)
+                return;
+            started = true;
+            starter.Session.AddProfiledProcess(processInfo, starter.ClassifyProcess(processInfo, processInfo), processType);
+        }
+
+        /// <summary>
+        /// The start was given up on purpose; it is not reported as a failure.
+        /// </summary>
+        public void Abort()
+        {
+            aborted = true;
+        }
+
+        public void Dispose()
+        {
+            if (reportFailure && !started && !aborted)
+                dbgLogger.Warn("No process was started for '" + starter.StartInfo.ProfilingName + "'.");
+        }
+    }
+
+    /// <summary>
+    /// Starts what a start info describes, with the session's profiler environment.
+    /// </summary>
+    public abstract class ProcessStarter
+    {
+        /// <summary>
+        /// Processes that serve web requests, compared with ProcessInfo.ProcessName.
+        /// </summary>
+        private static readonly string[] WebServerProcessNames =
+            { "iisexpress.exe", "iisexpresstray.exe", "w3wp.exe", "WebDev.WebServer20.exe", "WebDev.WebServer40.exe" };
+
+        private static readonly ILogger dbgLogger = LoggerManager.GetLogger("GaltaVan.Profiler.ProcessStarter");
+
+        protected ProcessStarter(ProfileProcessStartInfo startInfo)
+        {
+            StartInfo = startInfo;
+        }
+
+        public ProfileProcessStartInfo StartInfo { get; }
+
+        /// <summary>
+        /// The session's custom starter, or null to start processes directly.
+        /// </summary>
+        public CustomProcessStarter CustomStarter { get; private set; }
+
+        internal ActiveSession Session { get; private set; }
+
+        internal Task StartAsync(ActiveSession session, CustomProcessStarter customStarter, OpInfoToken opInfo)
+        {
+            Session = session;
+            CustomStarter = customStarter;
+            return StartProcessAsync(false, opInfo);
+        }
+
+        protected abstract Task StartProcessAsync(bool resourceTrackerEnabled, OpInfoToken opInfo);
+
+        protected StartProcessContext BeginStartProcess(bool reportFailure)
+        {
+            return new StartProcessContext(this, reportFailure);
+        }
+
+        /// <summary>
+        /// Splits a "NAME=value\0NAME=value\0\0" block; null or empty gives an empty dictionary.
+        /// </summary>
+        public static StringDictionary SplitEnvironmentString(string environment)
+        {
+            StringDictionary result = new StringDictionary();
+            foreach (string entry in (environment ?? "").Split('\0'))
+            {
+                // A name may itself start with '=' (e.g. "=C:=C:\"), so the separator is searched
+                // from the second character.
+                int separator = entry.IndexOf('=', 1 < entry.Length ? 1 : 0);
+                if (separator > 0)
+                    result[entry.Substring(0, separator)] = entry.Substring(separator + 1);
+            }
+            return result;
+        }
+
+        public static string BuildEnvironmentString(StringDictionary environment)
+        {
+            StringBuilder block = new StringBuilder();
+            foreach (string key in environment.Keys.Cast<string>().OrderBy(k => k, StringComparer.OrdinalIgnoreCase))
+                block.Append(key).Append('=').Append(environment[key]).Append('\0');
+            return block.Append('\0').ToString();
+        }
+
+        /// <summary>
+        /// Starts the process with the context's profiler environment (through the custom starter
+        /// when there is one) and reports it to the context.
+        /// </summary>
+        protected ProcessInfo StartProcessFromStartInfo(ProcessStartInfo startInfo, ProcessType processType, StartProcessContext context)
+        {
+            StringDictionary profilerEnvironment = context.GetProfilerEnvironment();
+            ProcessInfo processInfo;
+            try
+            {
+                if (CustomStarter != null)
+                {
+                    processInfo = CustomStarter.StartProcess(startInfo, profilerEnvironment);
+                }
+                else
+                {
+                    if (!startInfo.UseShellExecute)
+                    {
+                        foreach (string key in profilerEnvironment.Keys)
+                            startInfo.EnvironmentVariables[key] = profilerEnvironment[key];
+                    }
+                    Process process = Process.Start(startInfo);
+                    processInfo = process != null ? ProcessInfo.FromProcess(process) : null;
+                }
+            }
+            catch (Exception ex) when (!(ex is ProfilerException) && !ExceptionManager.IsFatalException(ex))
+            {
+                throw new ProfilerException("Failed to start '" + startInfo.FileName + "'.", ex);
+            }
+
+            context.NotifyStarted(processInfo, processType);
+            return processInfo;
+        }
+
+        /// <summary>
+        /// Opens the address in the browser; with profileBrowser the browser itself is profiled.
+        /// </summary>
+        protected void LaunchIE(string url, bool profileBrowser, StartProcessContext context)
+        {
+            if (profileBrowser)
+            {
+                ProcessStartInfo browser = new ProcessStartInfo(Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Internet Explorer", "iexplore.exe"), url);
+                browser.UseShellExecute = false;
+                StartProcessFromStartInfo(browser, ProcessType.Browser, context);
+            }
+            else
+            {
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            }
+        }
+
+        /// <summary>
+        /// Loads the profiler callback into a process that was created suspended. The callback is
+        /// the native profiler engine, which this build does not hold, so nothing can be loaded and
+        /// the caller reports that the profiler could not be initialized.
+        /// </summary>
+        protected bool InjectCallback(ProcessInfo processInfo, StringDictionary environment)
+        {
+            dbgLogger.Warn("No native profiler callback to load into process " + processInfo.Id + ".");
+            return false;
+        }
+
+        protected virtual ProcessClassification GetProcessClassification(ProcessInfo processInfo, ProcessInfo startedProcessInfo)
+        {
+            return WebServerProcessNames.Contains(processInfo.ProcessName, StringComparer.OrdinalIgnoreCase)
+                ? ProcessClassification.WebServerProcess : ProcessClassification.Application;
+        }
+
+        internal ProcessClassification ClassifyProcess(ProcessInfo processInfo, ProcessInfo startedProcessInfo)
+        {
+            return GetProcessClassification(processInfo, startedProcessInfo);
+        }
+    }
+
+    /// <summary>
+    /// Launches the start info's program with the command line its type carries, then opens its
+    /// request address when it has one.
+    /// </summary>
+    public class StandardProcessStarter : ProcessStarter
+    {
+        public StandardProcessStarter(ProfileProcessStartInfo startInfo)
+            : base(startInfo)
+        {
+        }
+
+        protected override Task StartProcessAsync(bool resourceTrackerEnabled, OpInfoToken opInfo)
+        {
+            ProfileProcessStartInfo info = StartInfo;
+            using (StartProcessContext context = BeginStartProcess(info.ProfilingType != ProfilingType.TestRunner))
+            {
+                ProcessStartInfo start = CreateProcessStartInfo(info);
+                if (start != null)
+                    StartProcessFromStartInfo(start, ProcessType.CSharp, context);
+                else if (info.ProfilingType == ProfilingType.WebApplication)
+                    LaunchIE(info.ProgramPath, true, context);
+                else
+                    context.Abort();
+
+                if (info.ConnectStartInfo != null)
+                    Process.Start(info.ConnectStartInfo);
+                if (!string.IsNullOrEmpty(info.RequestUrl))
+                    LaunchIE(info.RequestUrl, false, context);
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Null for start infos whose process is not started here (test runner, timing session,
+        /// IIS, Store and emulator apps): the session waits for them to connect.
+        /// </summary>
+        private static ProcessStartInfo CreateProcessStartInfo(ProfileProcessStartInfo info)
+        {
+            string arguments;
+            switch (info.ProfilingType)
+            {
+                case ProfilingType.Managed:
+                    arguments = info.ProgramArguments;
+                    break;
+                case ProfilingType.IISExpress:
+                    arguments = "/site:\"" + info.Site + "\"";
+                    if (!string.IsNullOrEmpty(info.IISExpressConfig))
+                        arguments += " /config:\"" + info.IISExpressConfig + "\"";
+                    if (!string.IsNullOrEmpty(info.IISExpressAppPool))
+                        arguments += " /apppool:\"" + info.IISExpressAppPool + "\"";
+                    break;
+                case ProfilingType.Cassini:
+                    arguments = string.Format(System.Globalization.CultureInfo.InvariantCulture, "/port:{0} /path:\"{1}\" /vpath:\"/{2}\"",
+                        info.WebPort, info.ProgramPath, info.VirtualPath);
+                    return CreateStart(GetDevelopmentServerPath(info.WebDevVersion), arguments, info.WorkingDirectory);
+                default:
+                    return null;
+            }
+            return CreateStart(info.ProgramPath, arguments, info.WorkingDirectory);
+        }
+
+        private static ProcessStartInfo CreateStart(string program, string arguments, string workingDirectory)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(program, arguments ?? "");
+            start.UseShellExecute = false;
+            start.WorkingDirectory = !string.IsNullOrEmpty(workingDirectory) ? workingDirectory : Path.GetDirectoryName(program);
+            return start;
+        }
+
+        private static string GetDevelopmentServerPath(WebDevVersion version)
+        {
+            string devServerFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), "microsoft shared", "DevServer");
+            return version == WebDevVersion.Web2005
+                ? Path.Combine(devServerFolder, "10.0", "WebDev.WebServer40.exe")
+                : Path.Combine(devServerFolder, "9.0", "WebDev.WebServer20.exe");
+        }
+    }
+}
