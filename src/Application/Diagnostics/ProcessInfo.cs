@@ -104,11 +104,17 @@ namespace GaltaVan.Diagnostics
             {
                 return Path.GetFileName(process.MainModule.FileName);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ExceptionManager.IsFatalException(ex))
             {
-                if (ExceptionManager.IsFatalException(ex))
-                    throw;
-                return process.ProcessName + ".exe";
+                try
+                {
+                    return process.ProcessName + ".exe";
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process has already exited.
+                    return "";
+                }
             }
         }
     }

@@ -162,7 +162,7 @@ namespace GaltaVan.Profiler
         public static StringDictionary GetProfilerEnvironment(Guid callbackClsId, string connectorPipeName)
         {
             string clsId = callbackClsId.ToString("B");
-            StringDictionary environment = new StringDictionary();
+            StringDictionary environment = new EnvironmentDictionary();
             environment["COR_ENABLE_PROFILING"] = "1";
             environment["COR_PROFILER"] = clsId;
             environment["CORECLR_ENABLE_PROFILING"] = "1";

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
@@ -105,6 +106,33 @@ namespace GaltaVan.Profiler
     }
 
     /// <summary>
+    /// A StringDictionary that keeps the case of its keys (a plain one lower-cases them), so that
+    /// variable names are written back to environment blocks as they were given. Keys still
+    /// compare without case, as Windows compares variable names.
+    /// </summary>
+    internal sealed class EnvironmentDictionary : StringDictionary
+    {
+        private readonly Hashtable entries = new Hashtable(StringComparer.OrdinalIgnoreCase);
+
+        public override string this[string key]
+        {
+            get { return (string)entries[key]; }
+            set { entries[key] = value; }
+        }
+
+        public override ICollection Keys => entries.Keys;
+        public override ICollection Values => entries.Values;
+        public override int Count => entries.Count;
+        public override void Add(string key, string value) => entries.Add(key, value);
+        public override bool ContainsKey(string key) => entries.ContainsKey(key);
+        public override bool ContainsValue(string value) => entries.ContainsValue(value);
+        public override void Remove(string key) => entries.Remove(key);
+        public override void Clear() => entries.Clear();
+        public override IEnumerator GetEnumerator() => entries.GetEnumerator();
+        public override void CopyTo(Array array, int index) => entries.CopyTo(array, index);
+    }
+
+    /// <summary>
     /// Starts what a start info describes, with the session's profiler environment.
     /// </summary>
     public abstract class ProcessStarter
@@ -150,7 +178,7 @@ namespace GaltaVan.Profiler
         /// </summary>
         public static StringDictionary SplitEnvironmentString(string environment)
         {
-            StringDictionary result = new StringDictionary();
+            StringDictionary result = new EnvironmentDictionary();
             foreach (string entry in (environment ?? "").Split('\0'))
             {
                 // A name may itself start with '=' (e.g. "=C:=C:\"), so the separator is searched
