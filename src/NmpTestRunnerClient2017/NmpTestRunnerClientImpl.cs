@@ -24,11 +24,7 @@ namespace GaltaVan.Profiler.VsIntegration.NmpTestRunner
             bool clear = clsid == Guid.Empty;
 
             foreach (string key in profilerEnvironment.Keys)
-            {
-                // StringDictionary keeps its keys in lower case; the profiler variables are upper
-                // case names.
-                Environment.SetEnvironmentVariable(key.ToUpperInvariant(), clear ? null : profilerEnvironment[key]);
-            }
+                Environment.SetEnvironmentVariable(key, clear ? null : profilerEnvironment[key]);
         }
     }
 }

@@ -7,6 +7,10 @@ using System.Threading;
 
 using GaltaVan.NetMemProfiler.VsIntegration;
 
+// Each application creates a Windows Forms window, and libgdiplus fails when windows are created
+// on several threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GaltaVan.NetMemProfiler.Tests
 {
     internal static class TestSupport

@@ -74,7 +74,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         IVsUpdateSolutionEvents,
         IVsDebuggerEvents
     {
-        private const string OptionsCategory = "Memory Profiler";
+        private const string OptionsCategory = "Profiler";
 
         /// <summary>
         /// Kind of web site projects; web application projects are recognised by their project
