@@ -87,6 +87,37 @@ namespace GaltaVan.NetMemProfiler.Tests
         }
 
         [Fact]
+        public async Task IisExpressIsStartedWithItsSiteAndConfigInItsOwnFolder()
+        {
+            var app = TestSupport.CreateApplication();
+            var presenter = new ProfilerMainPresenter(app);
+            string script = TestSupport.WriteScript();
+            var start = new ProfileProcessStartInfo(ProfilingType.IISExpress, script) { Site = "My Site", IISExpressConfig = "site.config" };
+
+            await app.StartProfilerAsync(presenter, new[] { start }, null, null, null);
+
+            string folder = Path.GetDirectoryName(script);
+            Assert.Equal(folder + "|/site:My Site|/config:site.config", TestSupport.ReadWhenWritten(Path.Combine(folder, "out.txt")).Trim());
+            presenter.Session.StopAsync();
+        }
+
+        [Fact]
+        public async Task ProfilingCanStartOnlyInAViewWithoutARunningSession()
+        {
+            var app = TestSupport.CreateApplication();
+            var presenter = new ProfilerMainPresenter(app);
+
+            Assert.False(app.CanStartProfiling(presenter, ProfilingType.VsSolution));
+            Assert.True(app.CanStartProfiling(presenter, ProfilingType.Managed));
+
+            await app.StartProfilerAsync(presenter, new[] { new ProfileProcessStartInfo(ProfilingType.TestRunner, (string)null) }, null, null, null);
+            Assert.False(app.CanStartProfiling(presenter, ProfilingType.Managed));
+
+            presenter.Session.StopAsync();
+            Assert.True(app.CanStartProfiling(presenter, ProfilingType.Managed));
+        }
+
+        [Fact]
         public async Task SnapshotsAreCollectedOnlyFromARunningSession()
         {
             var app = TestSupport.CreateApplication();

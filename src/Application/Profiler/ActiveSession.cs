@@ -150,11 +150,6 @@ namespace GaltaVan.Profiler
         /// </summary>
         public bool AutoStop { get; set; } = true;
 
-        public bool LoadSymbols
-        {
-            get { return startSettings.LoadSymbols; }
-        }
-
         /// <summary>
         /// The variables that make the runtime load the profiler callback and connect it to this
         /// session.

@@ -5,7 +5,6 @@ namespace GaltaVan.Profiler.Remote
     /// </summary>
     public class RemoteAgentConnectionInfo
     {
-        public string HostName { get; set; }
     }
 
     /// <summary>
@@ -20,7 +19,6 @@ namespace GaltaVan.Profiler.Remote.Client
 {
     public class RemoteProfilingCredentials
     {
-        public string UserName { get; set; }
     }
 }
 
