@@ -1,5 +1,6 @@
 using System;
 
+using GaltaVan.NetMemProfiler.VsIntegration;
 using GaltaVan.Profiler;
 using GaltaVan.Profiler.VsIntegration;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -44,6 +45,15 @@ namespace GaltaVan.NetMemProfiler.Tests
             Assert.Equal(block, ProcessStarter.BuildEnvironmentString(ProcessStarter.SplitEnvironmentString(block)));
             Assert.Equal(0, ProcessStarter.SplitEnvironmentString("").Count);
             Assert.Equal(0, ProcessStarter.SplitEnvironmentString(null).Count);
+        }
+
+        [Fact]
+        public void TheDotNetCoreProjectHelperIsCreatedFromThePackagesAssemblyByName()
+        {
+            var package = new MemProfilerVsPackage();
+
+            Assert.IsType<VsProjectHelper>(package.VsVersionServiceProvider.CreateService<IVsProjectHelper>("GaltaVan.Profiler.VsIntegration.VsProjectHelper"));
+            Assert.Null(package.VsVersionServiceProvider.CreateService<IVsProjectHelper>("GaltaVan.Profiler.VsIntegration.ProfilerVsService"));
         }
     }
 }
