@@ -73,8 +73,6 @@ namespace GaltaVan.NetMemProfiler
 
         public ProfilerProject ActiveProject { get; set; }
 
-        public bool IsStarted { get; private set; }
-
         public IWin32Window TopLevelWindow
         {
             get { return DialogService.TopLevelWindow; }
@@ -123,7 +121,6 @@ namespace GaltaVan.NetMemProfiler
 
         protected void ApplicationStarted(bool interactive)
         {
-            IsStarted = true;
             dbgLogger.Info("Application started" + (interactive ? "" : " (not interactive)"));
         }
 
@@ -134,7 +131,6 @@ namespace GaltaVan.NetMemProfiler
         {
             foreach (ActiveSession session in SessionFileManager.GetActiveSessions())
                 session.StopAsync();
-            IsStarted = false;
         }
 
         public ProfilerProject LoadProject(string filePath)

@@ -10,10 +10,6 @@ namespace GaltaVan.Profiler.VsIntegration.NmpTestRunner
     /// </summary>
     public class NmpTestRunnerClientImpl : NmpTestRunnerClient
     {
-        public NmpTestRunnerClientImpl()
-        {
-        }
-
         /// <summary>
         /// Sets the variables a profiled session needs, the same ones the session itself gives
         /// the processes it starts. An empty class id removes them.

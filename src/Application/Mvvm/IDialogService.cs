@@ -24,13 +24,9 @@ namespace GaltaVan.Mvvm
     }
 
     /// <summary>
-    /// Finds the view that shows a view model.
+    /// Handed to dialog services by their creators.
     /// </summary>
     public interface IViewLocator
     {
-        /// <summary>
-        /// Creates the view for the view model.
-        /// </summary>
-        FrameworkElement LocateView(object viewModel);
     }
 }

@@ -15,18 +15,9 @@ namespace GaltaVan.Profiler.Settings
         public SettingsEditorPresenter(ISessionFileManager sessionFileManager, RemoteProfilingManager remoteProfilingManager,
             RealTimeSeriesFactoryManager realTimeSeriesFactoryManager, IDialogService messageBoxService, IFolderBrowserService folderBrowserService)
         {
-            SessionFileManager = sessionFileManager;
-            MessageBoxService = messageBoxService;
-            FolderBrowserService = folderBrowserService;
         }
 
         public SettingsEditorViewModel ViewModel { get; } = new SettingsEditorViewModel();
-
-        public ISessionFileManager SessionFileManager { get; }
-
-        public IDialogService MessageBoxService { get; }
-
-        public IFolderBrowserService FolderBrowserService { get; }
 
         public ProfilerProject Project
         {

@@ -11,16 +11,12 @@ namespace GaltaVan.Services
     /// </summary>
     public class DialogService : IDialogService
     {
-        private readonly IViewLocator viewLocator;
-
         /// <summary>
-        /// Creates a dialog service for the owner (may be null) that finds dialog views through
-        /// the view locator.
+        /// Creates a dialog service for the owner (may be null); the view locator is not used.
         /// </summary>
         public DialogService(FrameworkElement owner, IViewLocator viewLocator)
         {
             Owner = owner;
-            this.viewLocator = viewLocator;
         }
 
         /// <summary>
@@ -57,24 +53,6 @@ namespace GaltaVan.Services
             if (window != null)
                 return MessageBox.Show(window, text, caption, buttons, icon);
             return MessageBox.Show(text, caption, buttons, icon);
-        }
-
-        /// <summary>
-        /// Shows the view model's view in a modal window whose DataContext is the view model.
-        /// </summary>
-        public bool? ShowDialog(object viewModel)
-        {
-            Window window = new Window
-            {
-                Content = viewLocator.LocateView(viewModel),
-                DataContext = viewModel,
-                SizeToContent = SizeToContent.WidthAndHeight,
-                ShowInTaskbar = false
-            };
-            Window owner = GetOwnerWindow();
-            if (owner != null)
-                window.Owner = owner;
-            return ShowDialogCore(window);
         }
 
         /// <summary>
@@ -119,7 +97,7 @@ namespace GaltaVan.Services
     }
 
     /// <summary>
-    /// Finds views by name: the view for FooViewModel is GaltaVan.NetMemProfiler.Views.FooView.
+    /// The view locator that dialog services are created with.
     /// </summary>
     public class ViewLocator : IViewLocator
     {
@@ -127,26 +105,5 @@ namespace GaltaVan.Services
         /// The shared locator.
         /// </summary>
         public static IViewLocator Default { get; } = new ViewLocator();
-
-        /// <summary>
-        /// Creates the view named after the view model's type, looked up in this assembly and
-        /// then in the view model's.
-        /// </summary>
-        public FrameworkElement LocateView(object viewModel)
-        {
-            if (viewModel == null)
-                throw new ArgumentNullException(nameof(viewModel));
-
-            string name = viewModel.GetType().Name;
-            if (name.EndsWith("ViewModel", StringComparison.Ordinal))
-                name = name.Substring(0, name.Length - "Model".Length);
-            string typeName = "GaltaVan.NetMemProfiler.Views." + name;
-
-            Type viewType = typeof(ViewLocator).Assembly.GetType(typeName)
-                ?? viewModel.GetType().Assembly.GetType(typeName);
-            if (viewType == null)
-                throw new InvalidOperationException("No view " + typeName + " for " + viewModel.GetType().FullName + ".");
-            return (FrameworkElement)Activator.CreateInstance(viewType);
-        }
     }
 }

@@ -21,11 +21,6 @@ namespace GaltaVan.Threading
 
         public EventInvoker EventInvoker { get; }
 
-        public bool IsBusy
-        {
-            get { return Volatile.Read(ref activeTasks) > 0; }
-        }
-
         public IDisposable BeginTask()
         {
             Interlocked.Increment(ref activeTasks);

@@ -19,11 +19,6 @@ namespace GaltaVan.Threading
         }
 
         public Task Task { get; internal set; }
-
-        public void Cancel()
-        {
-            cancellation.Cancel();
-        }
     }
 
     public struct OpInfoToken
@@ -34,11 +29,6 @@ namespace GaltaVan.Threading
         }
 
         public CancellationToken CancellationToken { get; }
-
-        public bool IsCancellationRequested
-        {
-            get { return CancellationToken.IsCancellationRequested; }
-        }
     }
 
     public static class TaskExtensions

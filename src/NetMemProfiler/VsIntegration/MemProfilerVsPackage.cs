@@ -109,14 +109,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         private TaskCompletionSource<BuildProjectResult> m_pendingBuild;
 
         /// <summary>
-        /// Does nothing that needs Visual Studio; everything else happens in Initialize, once the
-        /// package is sited.
-        /// </summary>
-        public MemProfilerVsPackage()
-        {
-        }
-
-        /// <summary>
         /// The package Visual Studio loaded; null until it is initialized.
         /// </summary>
         internal static MemProfilerVsPackage Instance
@@ -150,8 +142,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 RegisterEditorFactory(new ProjectEditorFactory(m_application));
 
                 IServiceContainer serviceContainer = this;
-                serviceContainer.AddService(typeof(IProfilerService),
-                    new ProfilerVsService(m_application, m_application.SessionFileManager), true);
+                serviceContainer.AddService(typeof(IProfilerService), CreateProfilerService, true);
 
                 // Creating the page loads the stored symbol setting into DefaultSettings.
                 GetDialogPage(typeof(GeneralOptionsDialogPage));
@@ -159,6 +150,18 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 AdviseEvents();
                 AddCommands();
             }
+        }
+
+        /// <summary>
+        /// The profiler service starts sessions for its callers, so, like every start, it is handed
+        /// out only once the application has initialized; otherwise there is no service.
+        /// </summary>
+        private object CreateProfilerService(IServiceContainer container, Type serviceType)
+        {
+            if (serviceType == typeof(IProfilerService) && m_application.DoInitialize())
+                return new ProfilerVsService(m_application, m_application.SessionFileManager);
+
+            return null;
         }
 
         protected override int QueryClose(out bool canClose)
@@ -812,8 +815,13 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             AddCommand(commandService, PkgCmdIDList.IDC_COLLECT,
                 () => application.CollectSnapshotAsync(null, null, null, SnapshotCollection.Full).Forget(), null);
             AddCommand(commandService, PkgCmdIDList.IDC_COLLECT_PEAK_SNAPSHOT, () => application.CollectPeakSnapshot(null), null);
-            AddCommand(commandService, (int)PkgCmdIDList.IDC_PROFILE_TESTS,
-                () => application.SetRunTestsUnderProfiler(!application.RunTestsUnderProfiler),
+            AddCommand(commandService, (int)PkgCmdIDList.IDC_PROFILE_TESTS, () =>
+                {
+                    // Profiling tests starts a session, so, like a new session, it waits until
+                    // the application has initialized.
+                    if (application.DoInitialize())
+                        application.SetRunTestsUnderProfiler(!application.RunTestsUnderProfiler);
+                },
                 command => command.Checked = application.RunTestsUnderProfiler);
         }
 

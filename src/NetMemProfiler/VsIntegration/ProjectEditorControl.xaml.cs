@@ -7,7 +7,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
     {
         public ProjectEditorControl()
         {
-            // Loads the XAML; the control itself is empty and gets its content through the
+            // Loads the XAML: the project's name, start and symbol setting, bound to the
             // DataContext set by the pane.
             this.InitializeComponent();
         }

@@ -12,10 +12,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
     {
         private static readonly ILogger dbgLogger = LoggerManager.GetLogger("-GaltaVan.NetMemProfiler.VsIntegration.VsVersionServiceProvider");
 
-        internal VsVersionServiceProvider()
-        {
-        }
-
         /// <summary>
         /// Creates the type named typeName (full name) through its parameterless constructor.
         /// Returns null when the type does not exist, is not a T, or cannot be created.

@@ -27,9 +27,9 @@ namespace GaltaVan.Profiler.VsIntegration
 
     /// <summary>
     /// Identifies a session for users of IProfilerService. It wraps the text of the profiler's own
-    /// session id, so two ids are equal when their texts are.
+    /// session id.
     /// </summary>
-    public sealed class SessionId : IEquatable<SessionId>
+    public sealed class SessionId
     {
         private readonly string m_id;
 
@@ -39,21 +39,6 @@ namespace GaltaVan.Profiler.VsIntegration
                 throw new ArgumentNullException("id");
 
             m_id = id;
-        }
-
-        public bool Equals(SessionId other)
-        {
-            return other != null && string.Equals(m_id, other.m_id, StringComparison.Ordinal);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as SessionId);
-        }
-
-        public override int GetHashCode()
-        {
-            return StringComparer.Ordinal.GetHashCode(m_id);
         }
 
         public override string ToString()

@@ -21,10 +21,6 @@ namespace GaltaVan.Profiler.VsIntegration
     /// </summary>
     internal class VsProjectHelper : IVsProjectHelper
     {
-        public VsProjectHelper()
-        {
-        }
-
         public bool IsCapabilityMatch(IVsHierarchy hierarchy, string capabilities)
         {
             return PackageUtilities.IsCapabilityMatch(hierarchy, capabilities);
