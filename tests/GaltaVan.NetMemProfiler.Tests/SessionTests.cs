@@ -102,6 +102,21 @@ namespace GaltaVan.NetMemProfiler.Tests
         }
 
         [Fact]
+        public async Task ASilverlightPackageIsOpenedInATestPageWrittenBesideIt()
+        {
+            var app = TestSupport.CreateApplication();
+            string xap = Path.Combine(TestSupport.CreateFolder(), "Clock.xap");
+            var start = new ProfileProcessStartInfo(ProfilingType.Silverlight, xap) { SilverlightStartType = SilverlightStartType.DynamicHtml };
+
+            // There is no browser here to profile, so the start fails once the page is written.
+            await Assert.ThrowsAsync<ProfilerException>(() => app.StartProfilerAsync(new ProfilerMainPresenter(app), new[] { start }, null, null, null));
+
+            string page = File.ReadAllText(Path.Combine(Path.GetDirectoryName(xap), "ClockTestPage.html"));
+            Assert.Contains("type=\"application/x-silverlight-2\"", page);
+            Assert.Contains("<param name=\"source\" value=\"Clock.xap\" />", page);
+        }
+
+        [Fact]
         public async Task ProfilingCanStartOnlyInAViewWithoutARunningSession()
         {
             var app = TestSupport.CreateApplication();

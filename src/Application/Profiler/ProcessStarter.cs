@@ -1,11 +1,16 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
+
+using Microsoft.Win32;
 
 using GaltaVan.Diagnostics;
 using GaltaVan.Threading;
@@ -279,6 +284,11 @@ namespace GaltaVan.Profiler
     /// </summary>
     public class StandardProcessStarter : ProcessStarter
     {
+        /// <summary>
+        /// The services that start IIS's worker processes.
+        /// </summary>
+        private static readonly string[] IisServices = { "W3SVC", "WAS" };
+
         public StandardProcessStarter(ProfileProcessStartInfo startInfo)
             : base(startInfo)
         {
@@ -287,27 +297,182 @@ namespace GaltaVan.Profiler
         protected override Task StartProcessAsync(bool resourceTrackerEnabled, OpInfoToken opInfo)
         {
             ProfileProcessStartInfo info = StartInfo;
-            using (StartProcessContext context = BeginStartProcess(info.ProfilingType != ProfilingType.TestRunner))
+            // Test runners, IIS and the compute emulator start the profiled processes themselves;
+            // those connect to the session.
+            bool reportFailure = info.ProfilingType != ProfilingType.TestRunner
+                && info.ProfilingType != ProfilingType.WebClient && info.ProfilingType != ProfilingType.AzureComputeEmulator;
+            using (StartProcessContext context = BeginStartProcess(reportFailure))
             {
                 ProcessStartInfo start = CreateProcessStartInfo(info);
                 if (start != null)
                     StartProcessFromStartInfo(start, ProcessType.CSharp, context);
                 else if (info.ProfilingType == ProfilingType.WebApplication)
                     LaunchIE(info.ProgramPath, true, context);
+                else if (info.ProfilingType == ProfilingType.Silverlight)
+                    LaunchIE(info.SilverlightStartType == SilverlightStartType.DynamicHtml ? WriteTestPage(info.ProgramPath) : info.RequestUrl, true, context);
+                else if (info.ProfilingType == ProfilingType.WinStoreApp)
+                    LaunchWinStoreApp(info.WinStoreApp, context);
+                else if (info.ProfilingType == ProfilingType.AzureComputeEmulator)
+                    StartComputeEmulator((AzureComputeEmulatorStartInfo)info, context);
+                else if (info.ProfilingType == ProfilingType.WebClient)
+                    RestartIis(context);
                 else
                     context.Abort();
 
                 if (info.ConnectStartInfo != null)
                     Process.Start(info.ConnectStartInfo);
-                if (!string.IsNullOrEmpty(info.RequestUrl))
+                // A Silverlight page has been opened in the profiled browser above.
+                if (!string.IsNullOrEmpty(info.RequestUrl) && info.ProfilingType != ProfilingType.Silverlight)
                     LaunchIE(info.RequestUrl, false, context);
             }
             return Task.CompletedTask;
         }
 
         /// <summary>
-        /// Null for start infos whose process is not started here (test runner, timing session,
-        /// IIS, Store and emulator apps): the session waits for them to connect.
+        /// Writes a page that hosts the Silverlight package beside it, named after it as Visual
+        /// Studio names its test page; returns the page's path.
+        /// </summary>
+        private static string WriteTestPage(string xapPath)
+        {
+            string page = Path.Combine(Path.GetDirectoryName(xapPath), Path.GetFileNameWithoutExtension(xapPath) + "TestPage.html");
+            string xapName = WebUtility.HtmlEncode(Path.GetFileName(xapPath));
+            File.WriteAllText(page, "<!DOCTYPE html>\n<html>\n<head><title>" + xapName + "</title></head>\n<body style=\"margin:0\">\n"
+                + "<object data=\"data:application/x-silverlight-2,\" type=\"application/x-silverlight-2\" width=\"100%\" height=\"100%\">\n"
+                + "<param name=\"source\" value=\"" + xapName + "\" />\n</object>\n</body>\n</html>\n");
+            return page;
+        }
+
+        /// <summary>
+        /// Enables debugging of the app's package with the profiler environment, which the process
+        /// that the activation starts gets, activates the app, then disables debugging again.
+        /// </summary>
+        private void LaunchWinStoreApp(WinStoreApp app, StartProcessContext context)
+        {
+            IPackageDebugSettings debugSettings = (IPackageDebugSettings)new PackageDebugSettings();
+            IntPtr environment = Marshal.StringToHGlobalUni(BuildEnvironmentString(context.GetProfilerEnvironment()));
+            try
+            {
+                debugSettings.EnableDebugging(app.PackageFullName, null, environment);
+                try
+                {
+                    int processId;
+                    ((IApplicationActivationManager)new ApplicationActivationManager()).ActivateApplication(
+                        app.PackageFamilyName + "!" + app.ApplicationId, null, 0, out processId);
+                    context.NotifyStarted(ProcessInfo.FromProcessId(processId));
+                }
+                finally
+                {
+                    debugSettings.DisableDebugging(app.PackageFullName);
+                }
+            }
+            catch (COMException ex)
+            {
+                throw new ProfilerException("Failed to launch Windows Store application '" + app.PackageName + "'.", ex);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(environment);
+            }
+        }
+
+        /// <summary>
+        /// Runs the cloud project's package in the compute emulator through csrun. The emulator is
+        /// shut down first, so that csrun starts it again with the profiler environment, which the
+        /// role processes it starts inherit.
+        /// </summary>
+        private void StartComputeEmulator(AzureComputeEmulatorStartInfo info, StartProcessContext context)
+        {
+            string csrun = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Microsoft SDKs", "Azure", "Emulator", "csrun.exe");
+            if (info.StartStorageEmulator)
+                RunToEnd(CreateStart(csrun, "/devstore:start", null), true);
+            RunToEnd(CreateStart(csrun, "/devfabric:shutdown", null), false);
+
+            string packageFolder = Path.Combine(info.ProgramPath, "csx", info.Configuration);
+            string configuration = Path.Combine(info.ProgramPath, info.OutputPath, "ServiceConfiguration." + info.ServiceConfiguration + ".cscfg");
+            ProcessStartInfo run = CreateStart(csrun, "/run:\"" + packageFolder + ";" + configuration + "\""
+                + (info.UseIisExpress ? " /useiisexpress" : "") + (info.UseFullEmulator ? "" : " /useemulatorexpress"), null);
+            StringDictionary environment = context.GetProfilerEnvironment();
+            foreach (string key in environment.Keys)
+                run.EnvironmentVariables[key] = environment[key];
+            RunToEnd(run, true);
+        }
+
+        /// <summary>
+        /// Gives IIS's services the profiler environment and restarts IIS, so that the worker
+        /// processes it starts for the request address are profiled. The services' environment is
+        /// put back when the session stops.
+        /// </summary>
+        private void RestartIis(StartProcessContext context)
+        {
+            StringDictionary environment = context.GetProfilerEnvironment();
+            string[] variables = environment.Keys.Cast<string>().Select(key => key + "=" + environment[key]).ToArray();
+            object[] previous = new object[IisServices.Length];
+            int changed = 0;
+            Session.StateChanged += (sender, e) =>
+            {
+                if (e.State != ActiveSessionState.Stopped)
+                    return;
+                for (int i = 0; i < changed; i++)
+                {
+                    using (RegistryKey key = OpenServiceKey(IisServices[i]))
+                    {
+                        if (previous[i] != null)
+                            key.SetValue("Environment", previous[i], RegistryValueKind.MultiString);
+                        else
+                            key.DeleteValue("Environment", false);
+                    }
+                }
+            };
+            try
+            {
+                for (; changed < IisServices.Length; changed++)
+                {
+                    using (RegistryKey key = OpenServiceKey(IisServices[changed]))
+                    {
+                        previous[changed] = key.GetValue("Environment");
+                        key.SetValue("Environment", variables, RegistryValueKind.MultiString);
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+            {
+                throw new ProfilerException("Failed to set the environment of IIS; profiling IIS needs administrator rights.", ex);
+            }
+
+            RunToEnd(CreateStart(Path.Combine(Environment.SystemDirectory, "iisreset.exe"), "/restart", null), true);
+        }
+
+        private static RegistryKey OpenServiceKey(string service)
+        {
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service, true);
+            if (key == null)
+                throw new ProfilerException("IIS is not installed on this computer (no " + service + " service).");
+            return key;
+        }
+
+        /// <summary>
+        /// Runs a tool and waits for it; with mustSucceed a non-zero exit code fails the start.
+        /// </summary>
+        private static void RunToEnd(ProcessStartInfo start, bool mustSucceed)
+        {
+            try
+            {
+                using (Process process = Process.Start(start))
+                {
+                    process.WaitForExit();
+                    if (mustSucceed && process.ExitCode != 0)
+                        throw new ProfilerException("'" + start.FileName + " " + start.Arguments + "' failed with exit code " + process.ExitCode + ".");
+                }
+            }
+            catch (Win32Exception ex)
+            {
+                throw new ProfilerException("Failed to start '" + start.FileName + "'.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Null for start infos whose process is not started from a command line here (test
+        /// runner, timing session, IIS, Store and emulator apps, Silverlight pages).
         /// </summary>
         private static ProcessStartInfo CreateProcessStartInfo(ProfileProcessStartInfo info)
         {
@@ -325,9 +490,14 @@ namespace GaltaVan.Profiler
                         arguments += " /apppool:\"" + info.IISExpressAppPool + "\"";
                     break;
                 case ProfilingType.Cassini:
+                    // A trailing separator would escape the closing quote.
                     arguments = string.Format(System.Globalization.CultureInfo.InvariantCulture, "/port:{0} /path:\"{1}\" /vpath:\"/{2}\"",
-                        info.WebPort, info.ProgramPath, info.VirtualPath);
+                        info.WebPort, info.ProgramPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), info.VirtualPath);
                     return CreateStart(GetDevelopmentServerPath(info.WebDevVersion), arguments, info.WorkingDirectory);
+                case ProfilingType.Silverlight when info.SilverlightStartType == SilverlightStartType.None:
+                    // Out of browser: the launcher runs the package as an installed application would.
+                    return CreateStart(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft Silverlight", "sllauncher.exe"),
+                        "/emulate:\"" + info.ProgramPath + "\" /origin:\"" + new Uri(info.ProgramPath).AbsoluteUri + "\"", null);
                 default:
                     return null;
             }
@@ -349,5 +519,31 @@ namespace GaltaVan.Profiler
                 ? Path.Combine(devServerFolder, "10.0", "WebDev.WebServer40.exe")
                 : Path.Combine(devServerFolder, "9.0", "WebDev.WebServer20.exe");
         }
+    }
+
+    [ComImport, Guid("F27C3930-8029-4AD1-94E3-3DBA417810C1"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IPackageDebugSettings
+    {
+        void EnableDebugging([MarshalAs(UnmanagedType.LPWStr)] string packageFullName,
+            [MarshalAs(UnmanagedType.LPWStr)] string debuggerCommandLine, IntPtr environment);
+
+        void DisableDebugging([MarshalAs(UnmanagedType.LPWStr)] string packageFullName);
+    }
+
+    [ComImport, Guid("B1AEC16F-2383-4852-B0E9-8F0B1DC66B4D")]
+    internal class PackageDebugSettings
+    {
+    }
+
+    [ComImport, Guid("2E941141-7F97-4756-BA1D-9DECDE894A3D"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IApplicationActivationManager
+    {
+        void ActivateApplication([MarshalAs(UnmanagedType.LPWStr)] string appUserModelId,
+            [MarshalAs(UnmanagedType.LPWStr)] string arguments, int options, out int processId);
+    }
+
+    [ComImport, Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
+    internal class ApplicationActivationManager
+    {
     }
 }

@@ -1,7 +1,11 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Xml.Linq;
+
+using GaltaVan.WinInterop.Kernel;
 
 namespace GaltaVan.Profiler
 {
@@ -195,16 +199,20 @@ namespace GaltaVan.Profiler
     /// </summary>
     public class WinStoreApp
     {
-        public WinStoreApp(string packageName, string applicationId, string installFolder)
+        public WinStoreApp(string packageName, string applicationId, string installFolder, string packageFullName, string packageFamilyName)
         {
             PackageName = packageName;
             ApplicationId = applicationId;
             InstallFolder = installFolder;
+            PackageFullName = packageFullName;
+            PackageFamilyName = packageFamilyName;
         }
 
         public string PackageName { get; }
         public string ApplicationId { get; }
         public string InstallFolder { get; }
+        public string PackageFullName { get; }
+        public string PackageFamilyName { get; }
     }
 
     public static class WinStoreHelper
@@ -220,9 +228,50 @@ namespace GaltaVan.Profiler
 
             XElement manifest = XElement.Load(manifestPath);
             XNamespace ns = manifest.Name.Namespace;
-            string packageName = (string)manifest.Element(ns + "Identity")?.Attribute("Name");
+            XElement identity = manifest.Element(ns + "Identity");
+            string packageName = (string)identity?.Attribute("Name");
             string applicationId = (string)manifest.Element(ns + "Applications")?.Element(ns + "Application")?.Attribute("Id");
-            return packageName == null ? null : new WinStoreApp(packageName, applicationId, folder);
+            if (packageName == null)
+                return null;
+
+            Version version = Version.Parse((string)identity.Attribute("Version"));
+            UnsafeNativeMethods.PackageId id = new UnsafeNativeMethods.PackageId
+            {
+                ProcessorArchitecture = GetArchitecture((string)identity.Attribute("ProcessorArchitecture")),
+                Version = ((ulong)version.Major << 48) | ((ulong)version.Minor << 32)
+                    | ((ulong)Math.Max(0, version.Build) << 16) | (ulong)Math.Max(0, version.Revision),
+                Name = packageName,
+                Publisher = (string)identity.Attribute("Publisher")
+            };
+            return new WinStoreApp(packageName, applicationId, folder,
+                GetPackageName(UnsafeNativeMethods.PackageFullNameFromId, id), GetPackageName(UnsafeNativeMethods.PackageFamilyNameFromId, id));
+        }
+
+        private delegate int PackageNameFromId(ref UnsafeNativeMethods.PackageId packageId, ref int length, StringBuilder name);
+
+        private static string GetPackageName(PackageNameFromId nameFromId, UnsafeNativeMethods.PackageId id)
+        {
+            StringBuilder name = new StringBuilder(128);
+            int length = name.Capacity;
+            int error = nameFromId(ref id, ref length, name);
+            if (error != 0)
+                throw new Win32Exception(error);
+            return name.ToString();
+        }
+
+        /// <summary>
+        /// The manifest's processor architecture as the package id gives it; neutral when none.
+        /// </summary>
+        private static int GetArchitecture(string architecture)
+        {
+            switch (architecture)
+            {
+                case "x86": return 0;
+                case "arm": return 5;
+                case "x64": return 9;
+                case "arm64": return 12;
+                default: return 11;
+            }
         }
     }
 
