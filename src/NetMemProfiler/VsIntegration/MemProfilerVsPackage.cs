@@ -59,6 +59,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
     /// </remarks>
     [PackageRegistration(UseManagedResourcesOnly = true)]
     [Guid("EC0E1DAD-7A4C-4CCE-AB78-9A9F56FE4B43")]
+    [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideEditorFactory(typeof(ProjectEditorFactory), 0)]
     [ProvideEditorExtension(typeof(ProjectEditorFactory), ProjectEditorPane.myExtension, 50)]
     [ProvideToolWindow(typeof(ProjectsToolWindow))]
