@@ -303,8 +303,9 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         int IPersistFileFormat.Load(string pszFilename, uint grfMode, int fReadOnly)
         {
             // The path is stored before the openSession check, so even a pane that will not open
-            // the session reports this file from GetCurFile.
-            fileName = pszFilename;
+            // the session reports this file from GetCurFile. A null path keeps the stored one.
+            if (pszFilename != null)
+                fileName = pszFilename;
             
             if (!openSession)
             { // Just store the file path, and treat it as a UI caption
@@ -355,11 +356,13 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         {
             try
             {
-                // With no project loaded, nothing is written, but the new name is still kept.
+                // With no project loaded, nothing is written, but the new name is still kept,
+                // unless the save is a copy (fRemember is 0).
                 if (projectPresenter.Project != null)
                     projectPresenter.Project.Save(pszFilename);
 
-                fileName = pszFilename;
+                if (fRemember != 0)
+                    fileName = pszFilename;
             }
             catch (Exception)
             {
@@ -386,17 +389,18 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
             switch (dwSave)
             {
-                // Save and Save Copy As both save under the current name as a plain save.
+                // Save and Silent Save save under the current name; the shell is asked for the
+                // same kind of save.
                 case VSSAVEFLAGS.VSSAVE_Save:
-                case VSSAVEFLAGS.VSSAVE_SaveCopyAs:
+                case VSSAVEFLAGS.VSSAVE_SilentSave:
                     {
                         IVsUIShell shell = (IVsUIShell)this.GetService(typeof(SVsUIShell));
-                        hr = shell.SaveDocDataToFile(VSSAVEFLAGS.VSSAVE_Save, this, fileName, out pbstrMkDocumentNew, out pfSaveCanceled);
+                        hr = shell.SaveDocDataToFile(dwSave, this, fileName, out pbstrMkDocumentNew, out pfSaveCanceled);
 
                         break;
                     }
                 case VSSAVEFLAGS.VSSAVE_SaveAs:
-                case VSSAVEFLAGS.VSSAVE_SilentSave:
+                case VSSAVEFLAGS.VSSAVE_SaveCopyAs:
                 {
                         // Makes sure the name ends in the project extension, for example "a"
                         // becomes "a.prfproj" while "A.PRFPROJ" is left alone.
@@ -404,7 +408,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                             fileName += myExtension;
 
                         IVsUIShell shell = (IVsUIShell)this.GetService(typeof(SVsUIShell));
-                        hr = shell.SaveDocDataToFile(VSSAVEFLAGS.VSSAVE_SilentSave, this, fileName, out pbstrMkDocumentNew, out pfSaveCanceled);
+                        hr = shell.SaveDocDataToFile(dwSave, this, fileName, out pbstrMkDocumentNew, out pfSaveCanceled);
                         
                         break;
                    }

@@ -188,12 +188,12 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 // WindowHelper.ShowModal runs the window against the host owner handle instead of
                 // Window.ShowDialog, so no modal Dispatcher state is entered.
                 int dialogResult = WindowHelper.ShowModal(window, hwnd);
-                // Only Cancel maps to false; every other result, including closing without a
-                // choice, counts as true.
-                if (dialogResult == (int)System.Windows.Forms.DialogResult.Cancel)
-                    result = false;
-                else
+                // Only OK maps to true; every other result, including closing without a choice,
+                // counts as false.
+                if (dialogResult == (int)System.Windows.Forms.DialogResult.OK)
                     result = true;
+                else
+                    result = false;
 
                 return result;
             }

@@ -998,11 +998,19 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                     browseInfo[0].lStructSize = (uint)Marshal.SizeOf(browseInfo[0]);
                     browseInfo[0].nMaxDirName = (uint)MAX_PATH;
                     browseInfo[0].pwzInitialDir = initialFolder ?? "";
-
-                    if( VSConstants.S_OK == shell2.GetDirectoryViaBrowseDlgEx(browseInfo, null, "Open", null, null) 
-                        && browseInfo[0].pwzDirName != IntPtr.Zero )
+                    // The dialog writes the chosen folder into this buffer of nMaxDirName characters.
+                    browseInfo[0].pwzDirName = Marshal.AllocCoTaskMem(MAX_PATH * sizeof(char));
+                    try
                     {
-                        return Marshal.PtrToStringUni(browseInfo[0].pwzDirName);
+                        if( VSConstants.S_OK == shell2.GetDirectoryViaBrowseDlgEx(browseInfo, null, "Open", null, null) 
+                            && browseInfo[0].pwzDirName != IntPtr.Zero )
+                        {
+                            return Marshal.PtrToStringUni(browseInfo[0].pwzDirName);
+                        }
+                    }
+                    finally
+                    {
+                        Marshal.FreeCoTaskMem(browseInfo[0].pwzDirName);
                     }
                 }
             }
@@ -1590,7 +1598,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                                     iid = typeof(IVsQueryDebuggableProjectCfg2).GUID;
                                     if (ErrorHandler.Succeeded(projCfg2.get_CfgType(ref iid, out punkQueryDbgProjCfg2)))
                                     {
-                                        debugProjCfg2 = Marshal.GetObjectForIUnknown(punkDbgProjCfg) as IVsQueryDebuggableProjectCfg2;
+                                        debugProjCfg2 = Marshal.GetObjectForIUnknown(punkQueryDbgProjCfg2) as IVsQueryDebuggableProjectCfg2;
                                     }
                                 }
 

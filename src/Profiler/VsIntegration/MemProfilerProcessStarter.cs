@@ -107,9 +107,21 @@ namespace GaltaVan.Profiler.VsIntegration
                         // and the context is not kept.
                         StartProcessContext context = BeginStartProcess(true);
                         VsDebugTargetInfo4 target;
+                        bool isValid;
+                        try
+                        {
+                            isValid = ValidateTarget(targetArr[i], context.GetProfilerEnvironment(), out target);
+                        }
+                        catch
+                        {
+                            // A target that ValidateTarget throws for is not kept, so its context
+                            // is disposed here.
+                            context.Dispose();
+                            throw;
+                        }
                         // ValidateTarget assigns target before any return, so a target that is
                         // kept without validation is the original one.
-                        if (ValidateTarget(targetArr[i], context.GetProfilerEnvironment(), out target) || allowInjectExe)
+                        if (isValid || allowInjectExe)
                         {
                             targetList.Add(target);
                             contextList.Add(context);
