@@ -233,10 +233,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         /// </summary>
         private void InitCommandBindings()
         {
-            // Reading TopLevelCommandBindings here only touches the property. The value is not
-            // used afterwards.
-            var tmp = UICommandManager.TopLevelCommandBindings;
-
             ViewModel.StartVsProjectCommandData = new NewCommandData(
                 cd => this.StartProjects(m_package.GetStartupProjects(), true, ProjectStartType.Normal),
                 cd => this.CanStartProject(m_package.GetStartupProjects(), ProjectStartType.Normal, cd)
@@ -500,7 +496,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             if (ProfilerSettings.Edition < ProfilerEdition.Professional)
                 return false;
 
-            bool enalbeStartProjectActiveCommand = false;
+            bool enableStartProjectActiveCommand = false;
             ProfilerProject activeProject = this.ActiveProject;
             if (activeProject != null)
             {
@@ -509,12 +505,12 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 {
                     // A null or empty startup project array disables the command for solution and
                     // project targets.
-                    enalbeStartProjectActiveCommand = vsProjects != null && vsProjects.Length > 0;
+                    enableStartProjectActiveCommand = vsProjects != null && vsProjects.Length > 0;
                 }
                 else
-                    enalbeStartProjectActiveCommand = true;
+                    enableStartProjectActiveCommand = true;
             }
-            return enalbeStartProjectActiveCommand;
+            return enableStartProjectActiveCommand;
         }
 
         /// <summary>
@@ -591,7 +587,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         /// </summary>
         protected override IProcessStarterFactory CreateProcessStarterFactory()
         {
-            return new VsProcessStarterFactory(this.Package.SolutionBuilderManager); ;
+            return new VsProcessStarterFactory(this.Package.SolutionBuilderManager);
         }
         public override IDialogService CreateDialogService()
         {
@@ -766,10 +762,10 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
                 m_currentView = view;
 
-                var sdvm = m_currentView != null ? m_currentView.DocumentModel : null;
-                ViewModel.ActiveDocument = sdvm;
+                var documentModel = m_currentView != null ? m_currentView.DocumentModel : null;
+                ViewModel.ActiveDocument = documentModel;
 
-                if (sdvm != null)
+                if (documentModel != null)
                     m_currentView.DocumentModel.Active = true;
 
                 if (CurrentViewChanged != null)
@@ -896,7 +892,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 Guid openDocGuid = GuidList.guidEditor;
                 int hr;
 					
-                extFilesManager.AddDocument(8u,
+                extFilesManager.AddDocument((uint)_VSRDTFLAGS.RDT_DontSaveAs,
                     Guid.NewGuid().ToString() + ".prfsession",
                     pData,
                     pUnk,
@@ -905,9 +901,9 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 Marshal.Release(pUnk);
                 Marshal.Release(pData);
 
-                // Property -3011 is set on the frame with the pane wrapped as IUnknown.
+                // The pane, wrapped as IUnknown, is set as the frame's view helper.
                 if( pane != null )
-                    frame.SetProperty(-3011, new System.Runtime.InteropServices.UnknownWrapper(pane));
+                    frame.SetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, new System.Runtime.InteropServices.UnknownWrapper(pane));
 
                 if (activate)
                     frame.Show();
@@ -934,7 +930,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
         /// <summary>
         /// Refreshes the shell's command state and then the profiler's own command bindings. The
-        /// results of m_currentView and FindActivePresenter are not used.
+        /// result of FindActivePresenter is not used.
         /// </summary>
         public override void UpdateUI()
         {
@@ -944,8 +940,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 uiShell.UpdateCommandUI(0);
 
             UICommandManager.UpdateCommands();
-
-            ProfilerMainPresenter curPresenter = m_currentView;
 
             FindActivePresenter(null);
         }
@@ -1266,7 +1260,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                             // The build could not even start. The user decides whether to profile
                             // the existing output anyway.
                             case BuildProjectResult.InitializeFailed:
-                                System.Windows.Forms.DialogResult buildRes2 = ShowMessageBox(
+                                System.Windows.Forms.DialogResult answer = ShowMessageBox(
                                     this.TopLevelWindow,
                                     "Failed to initiate project build, possibly due to a conflict with another " +
                                     "Visual Studio package. Do you want to start profiling without building " +
@@ -1274,7 +1268,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                                     ".NET Memory Profiler",
                                     System.Windows.Forms.MessageBoxButtons.YesNo,
                                     System.Windows.Forms.MessageBoxIcon.Exclamation);
-                                buildSucceeded = buildRes2 == System.Windows.Forms.DialogResult.Yes;
+                                buildSucceeded = answer == System.Windows.Forms.DialogResult.Yes;
                                 break;
                             case BuildProjectResult.Fail:
                             default:
@@ -1316,14 +1310,14 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                     buildSucceeded = true;
                     break;
                 case BuildProjectResult.InitializeFailed:
-                    System.Windows.Forms.DialogResult buildRes2 = ShowMessageBox(
+                    System.Windows.Forms.DialogResult answer = ShowMessageBox(
                         this.TopLevelWindow,
                         "Failed to initiate solution build, possibly due to a conflict with another " +
                         "Visual Studio package. Do you want to start profiling without building the solution?",
                         ".NET Memory Profiler",
                         System.Windows.Forms.MessageBoxButtons.YesNo,
                         System.Windows.Forms.MessageBoxIcon.Exclamation);
-                    buildSucceeded = buildRes2 == System.Windows.Forms.DialogResult.Yes;
+                    buildSucceeded = answer == System.Windows.Forms.DialogResult.Yes;
                     break;
                 case BuildProjectResult.Fail:
                 default:
@@ -1646,15 +1640,13 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         /// </summary>
         private ProfileProcessStartInfo ExtractFSharpStartInfo(Project project)
         {
-            MemProfilerVsPackage package = m_package;
-
             Configuration config = MemProfilerVsPackage.GetActiveConfiguration(project);
 
             try
             {
                 object configObject = config.Object;
-                object propConflictDlg = configObject.GetType().GetField("projectConfig", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configObject);
-                return ExtractStdProjectStartInfo(project, propConflictDlg);
+                object projectConfig = configObject.GetType().GetField("projectConfig", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configObject);
+                return ExtractStdProjectStartInfo(project, projectConfig);
             }
             catch (Exception ex)
             {
@@ -1682,7 +1674,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             bool useIISExpress = o is bool ? (bool)o : true;
 
             o = GetPropertyValue(azProps, "UseEmulatorExpress");
-            bool useFullEmulator = o is bool ? (bool)o : true;
+            bool useEmulatorExpress = o is bool ? (bool)o : true;
 
             o = GetPropertyValue(azProps, "StartDevelopmentStorage");
             bool startStorageEmulator = o is bool ? (bool)o : false;
@@ -1712,7 +1704,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             return new AzureComputeEmulatorStartInfo(solutionFullName, projectFolderPath, projectName, outputPath)
                 {
                     UseIisExpress = useIISExpress,
-                    UseFullEmulator = !useFullEmulator,
+                    UseFullEmulator = !useEmulatorExpress,
                     ServiceConfiguration = serviceConfiguration,
                     Platform = platform,
                     Configuration = configuration,
@@ -1786,8 +1778,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
         private ProfileProcessStartInfo ExtractProgramStartInfo(Project project, object buildProperties)
         {
-            MemProfilerVsPackage package = m_package;
-
             string path = GetPropertyValue(buildProperties, "StartProgram") as string;
             if (path != null && path.Length > 0)
             {
@@ -1837,8 +1827,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
             if (props != null)
             {
-                MemProfilerVsPackage package = m_package;
-
                 VsWebSiteType webType;
                 WebSiteProperties webProps;
 
@@ -1863,12 +1851,12 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 else
                 {
                     object oUseIIS = GetPropertyValue(props, "WebApplication.UseIIS");
-                    object oUseIISExpres = GetPropertyValue(props, "WebApplication.UseIISExpress");
+                    object oUseIISExpress = GetPropertyValue(props, "WebApplication.UseIISExpress");
 
                     // The UseIISExpress property takes priority. An IIS project can still be
                     // routed to IIS Express by its command line, and with neither flag set the
                     // application runs on the file-system development server.
-                    if (oUseIISExpres is bool && (bool)oUseIISExpres)
+                    if (oUseIISExpress is bool && (bool)oUseIISExpress)
                     {
                         webType = VsWebSiteType.IISExpress;
                     }
@@ -1926,13 +1914,13 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                             // bits. 4 << 16 = 262144, so 4.0 and later select Web2005, and
                             // anything lower selects Web. The value can come back as uint or int,
                             // so both are handled.
-                            if (fwkVer >= (((uint)4) << 16))
+                            if (fwkVer >= (4u << 16))
                                 devVer = WebDevVersion.Web2005;
                         }
                         else if (oFwkVer is int)
                         {
                             int fwkVer = (int)oFwkVer;
-                            if (fwkVer >= (((int)4) << 16))
+                            if (fwkVer >= (4 << 16))
                                 devVer = WebDevVersion.Web2005;
                         }
 
@@ -2211,7 +2199,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         private ProfileProcessStartInfo ExtractLocalProjectStartInfo(Project project, object buildProperties)
         {
             CheckStartLocalProject(project);
-            MemProfilerVsPackage package = m_package;
 
             string fullPath = GetPropertyValue(project.Properties, "FullPath") as string;
             string outputPath = GetPropertyValue(buildProperties, "OutputPath") as string;
@@ -2593,7 +2580,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 if (currentSession == null || currentSession.State == ActiveSessionState.Stopped)
                 {
                     testSessionPresenter = (ProfilerMainPresenter)CreateView(false);
-                    ProfileProcessStartInfo startInfo = new ProfileProcessStartInfo(ProfilingType.TestRunner, (string)null);
+                    ProfileProcessStartInfo startInfo = new ProfileProcessStartInfo(ProfilingType.TestRunner, null);
                     ActiveSession session = null;
                     activeTestSession = null;
                     try
