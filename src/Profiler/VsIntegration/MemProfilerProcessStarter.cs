@@ -32,12 +32,6 @@ namespace GaltaVan.Profiler.VsIntegration
         static readonly string[] WorkerProcessNames = { "iisexpresstray.exe" };
         static readonly string[] DotNetCoreWorkerProcessNames = { "iisexpress.exe", "iisexpresstray.exe" };
 
-        // Launch operation values reported in VsDebugTargetInfo4.dlo
-        private const uint DloCustom = 0;
-        private const uint DloCreateProcess = 1;
-        private const uint DloLaunchBrowser = 6;
-        private const uint DloCreateProcessSuspended = 8;
-
         IVsSolutionBuildManager2 buildManager;
         VsProjectProfileProcessStartInfo startInfo;
 
@@ -182,10 +176,9 @@ namespace GaltaVan.Profiler.VsIntegration
                                     // could be found.
                                     contextList[i].NotifyStarted(startedProcessInfo);
 
-                                    uint launchOperation = targetInfo.dlo;
                                     // A suspended process is resumed only after it has been
                                     // registered and its context notified.
-                                    if( launchOperation == DloCreateProcessSuspended )
+                                    if( targetInfo.dlo == (uint)_DEBUG_LAUNCH_OPERATION4.DLO_AttachToSuspendedLaunchProcess )
                                     {
                                         if (startedProcessInfo != null)
                                             startedProcessInfo.ResumePrimaryThread();
@@ -194,17 +187,13 @@ namespace GaltaVan.Profiler.VsIntegration
                             }
                             else
                             {
-                                // This is the same flag that ValidateTarget sets when the target
-                                // had no environment block.
-                                const uint dbgLaunchFlag_AllowUpdateEnv = 0x80;
-
                                 for (int i = 0; i < targetList.Count; i++)
                                 {
                                     VsDebugTargetInfo4 targetInfo = targetList[i];
 
                                     switch (targetInfo.dlo)
                                     {
-                                        case DloCreateProcess:
+                                        case (uint)DEBUG_LAUNCH_OPERATION.DLO_CreateProcess:
                                             bool isExecutable = false;
                                             try
                                             {
@@ -236,10 +225,11 @@ namespace GaltaVan.Profiler.VsIntegration
                                             {
                                                 StringDictionary targetEnvDict = SplitEnvironmentString(targetInfo.bstrEnv);
 
-                                                // Without the flag, the process gets only the
-                                                // target's block instead of also inheriting this
-                                                // process's variables.
-                                                if ((targetInfo.LaunchFlags & dbgLaunchFlag_AllowUpdateEnv) == 0)
+                                                // Without the merge flag, which ValidateTarget sets
+                                                // when the target had no environment block, the
+                                                // process gets only the target's block instead of
+                                                // also inheriting this process's variables.
+                                                if ((targetInfo.LaunchFlags & (uint)__VSDBGLAUNCHFLAGS2.DBGLAUNCH_MergeEnv) == 0)
                                                     startInfo.EnvironmentVariables.Clear();
 
                                                 foreach (string key in targetEnvDict.Keys)
@@ -250,11 +240,11 @@ namespace GaltaVan.Profiler.VsIntegration
                                             }
                                             StartProcessFromStartInfo(startInfo, ProcessType.CSharp, contextList[i]);
                                             break;
-                                        case DloLaunchBrowser:
+                                        case (uint)_DEBUG_LAUNCH_OPERATION3.DLO_LaunchBrowser:
                                             if (!string.IsNullOrEmpty(targetInfo.bstrExe))
                                                 LaunchIE(targetInfo.bstrExe, false, contextList[i]);
                                             break;
-                                        case DloCreateProcessSuspended:
+                                        case (uint)_DEBUG_LAUNCH_OPERATION4.DLO_AttachToSuspendedLaunchProcess:
                                             // A suspended target with process id 0 is skipped.
                                             // Failing to resume the primary thread throws.
                                             if( targetInfo.dwProcessId != 0 )
@@ -305,10 +295,10 @@ namespace GaltaVan.Profiler.VsIntegration
             // throws. A result with process id 0 returns null.
             switch (targetInfo.dlo)
             {
-                case DloCreateProcess:
-                case DloLaunchBrowser:
+                case (uint)DEBUG_LAUNCH_OPERATION.DLO_CreateProcess:
+                case (uint)_DEBUG_LAUNCH_OPERATION3.DLO_LaunchBrowser:
 
-                    targetInfo.LaunchFlags |= 4;
+                    targetInfo.LaunchFlags |= (uint)__VSDBGLAUNCHFLAGS.DBGLAUNCH_NoDebug;
                     VsDebugTargetProcessInfo[] result = new VsDebugTargetProcessInfo[1];
                     try
                     {
@@ -360,12 +350,12 @@ namespace GaltaVan.Profiler.VsIntegration
 
             switch (targetInfo.dlo)
             {
-                // False here means the caller launches a custom target unchanged when
+                // False here means the caller launches an already running target unchanged when
                 // allowInjectExe is true, and aborts its context otherwise.
-                case DloCustom:
+                case (uint)DEBUG_LAUNCH_OPERATION.DLO_AlreadyRunning:
                     // Can't modify these, so there's nothing to check
                     return false;
-                case DloCreateProcessSuspended:
+                case (uint)_DEBUG_LAUNCH_OPERATION4.DLO_AttachToSuspendedLaunchProcess:
                     bool profilerInitialized = false;
                     if(targetInfo.dwProcessId != 0)
                     {
@@ -379,16 +369,14 @@ namespace GaltaVan.Profiler.VsIntegration
                     if (!profilerInitialized)
                         throw new ProfilerException("Failed to initialize profiler in process launched by Visual Studio.");
                    break;
-               case DloCreateProcess:
+               case (uint)DEBUG_LAUNCH_OPERATION.DLO_CreateProcess:
                    StringDictionary envDict = new StringDictionary();
 
                    // With no block, the new block holds only the profiler variables, so the flag
                    // is set for them to be honored.
                    if (targetInfo.bstrEnv == null)
                    {
-                       // flag that defines whether Env updates from bstrEnv are honored or not (0 == updates disallowed)
-                       const uint dbgLaunchFlag_AllowUpdateEnv = 0x80;
-                       updatedTarget.LaunchFlags |= dbgLaunchFlag_AllowUpdateEnv;
+                       updatedTarget.LaunchFlags |= (uint)__VSDBGLAUNCHFLAGS2.DBGLAUNCH_MergeEnv;
                    }
                    else
                    {
@@ -410,7 +398,7 @@ namespace GaltaVan.Profiler.VsIntegration
                    updatedTarget.bstrEnv = BuildEnvironmentString(envDict);
                    return true;
                // Browser targets are passed on unchanged.
-               case DloLaunchBrowser:
+               case (uint)_DEBUG_LAUNCH_OPERATION3.DLO_LaunchBrowser:
                    return true;
                 default:
                     throw new ProfilerException(".NET Memory Profiler does not support the current Visual Studio debug profile.");
