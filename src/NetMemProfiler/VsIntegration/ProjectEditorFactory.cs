@@ -49,7 +49,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             // initialize out parameters
             pbstrPhysicalView = null;
 
-            return (int) VSConstants.S_OK;
+            return VSConstants.S_OK;
         }
 
         public int Close()
@@ -69,7 +69,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             // The profiler application must initialize before any editor is created, and a failure
             // here means no pane is made.
             if ( !m_application.DoInitialize())
-                return (int) VSConstants.E_FAIL;
+                return VSConstants.E_FAIL;
 
             // Validate inputs
             if ((grfCreateDoc & (VSConstants.CEF_OPENFILE | VSConstants.CEF_SILENT)) == 0)

@@ -198,7 +198,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
         void AssociateCommands()
         {
-            SettingsEditorViewModel p = projectPresenter.ViewModel;
         }
 
         public int QueryStatus(ref Guid guidCmdGroup, uint cCmds, OleInterop.OLECMD[] prgCmds, IntPtr pCmdText)
@@ -241,9 +240,8 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
         public int Exec(ref Guid guidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
         {
-            // 0x80004001 is E_NOTIMPL, which tells the shell to pass the command on to the next
-            // target.
-            return unchecked((int)0x80004001);
+            // E_NOTIMPL tells the shell to pass the command on to the next target.
+            return VSConstants.E_NOTIMPL;
         }
 
         #endregion
@@ -385,7 +383,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         {
             pbstrMkDocumentNew = null;
             pfSaveCanceled = 0;
-            int hr = 0;
+            int hr = VSConstants.S_OK;
 
             switch (dwSave)
             {
@@ -476,8 +474,6 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
 
         int IVsWindowFrameNotify2.OnClose(ref uint pgrfSaveOptions)
         {
-            IVsUIShell shell = (IVsUIShell)GetService(typeof(SVsUIShell));
-
             return VSConstants.S_OK;
         }
 
