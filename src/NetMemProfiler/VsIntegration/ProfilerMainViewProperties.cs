@@ -50,12 +50,12 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
         {
             // Settings pages are offered only while the session is active; any other session, or a
             // collected presenter, gets an empty page list.
-            Guid[] g;
+            Guid[] pageGuids;
             ProfilerMainPresenter view = View;
             if (view != null && view.Session is GaltaVan.Profiler.ActiveSession)
             {
 
-                g = new Guid[]
+                pageGuids = new Guid[]
                 {
                     typeof(ProfilingLevelOptionsDialogPage).GUID,
                     typeof(InstanceTrackingOptionsDialogPage).GUID,
@@ -67,24 +67,24 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             }
             else
             {
-                g = new Guid[0];
+                pageGuids = new Guid[0];
             }
 
             // Only the first slot of the caller's array is filled.
-            pPages[0] = CreateCAUUIDFromGuidArray(g);
+            pPages[0] = CreateCAUUIDFromGuidArray(pageGuids);
         }
 
         private static CAUUID CreateCAUUIDFromGuidArray(Guid[] guids)
         {
-            CAUUID g = new CAUUID();
+            CAUUID pages = new CAUUID();
             if (guids != null)
             {
-                g.cElems = (uint)guids.Length;
+                pages.cElems = (uint)guids.Length;
                 uint elemSize = (uint)Marshal.SizeOf(typeof(Guid));
                 // The block is allocated with the COM task allocator and handed to the caller, so
                 // this code never frees it.
-                g.pElems = Marshal.AllocCoTaskMem((int)(guids.Length * elemSize));
-                IntPtr currentIntPtr = g.pElems;
+                pages.pElems = Marshal.AllocCoTaskMem((int)(guids.Length * elemSize));
+                IntPtr currentIntPtr = pages.pElems;
                 for (int i = 0; i < guids.Length; i++)
                 {
                     Marshal.StructureToPtr(guids[i], currentIntPtr, false);
@@ -93,7 +93,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                     currentIntPtr = new IntPtr(currentIntPtr.ToInt64() + elemSize);
                 }
             }
-            return g;
+            return pages;
         }
     }
 }

@@ -218,8 +218,8 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                 // Initialize the structure
                 cauuidPages.cElems = (uint)guids.Length;
                 // A GUID takes 16 bytes, so three GUIDs need 48 bytes, laid out one after another.
-                int intSize = Marshal.SizeOf((Type)typeof(Guid));
-                cauuidPages.pElems = Marshal.AllocCoTaskMem(guids.Length * intSize);
+                int guidSize = Marshal.SizeOf(typeof(Guid));
+                cauuidPages.pElems = Marshal.AllocCoTaskMem(guids.Length * guidSize);
 
                 // Copy the required GUIDs
                 IntPtr structData = cauuidPages.pElems;
@@ -228,7 +228,7 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
                     Marshal.StructureToPtr(guids[i], structData, false);
                     // ToInt64 keeps the pointer arithmetic correct on both 32-bit and 64-bit
                     // processes.
-                    structData = new IntPtr(structData.ToInt64() + intSize);
+                    structData = new IntPtr(structData.ToInt64() + guidSize);
                 }
             }
 
@@ -299,15 +299,15 @@ namespace GaltaVan.NetMemProfiler.VsIntegration
             {
                 // Initialize the structure
                 cauuidPages.cElems = (uint)guids.Length;
-                int intSize = Marshal.SizeOf((Type)typeof(Guid));
-                cauuidPages.pElems = Marshal.AllocCoTaskMem(guids.Length * intSize);
+                int guidSize = Marshal.SizeOf(typeof(Guid));
+                cauuidPages.pElems = Marshal.AllocCoTaskMem(guids.Length * guidSize);
 
                 // Copy the required GUIDs
                 IntPtr structData = cauuidPages.pElems;
                 for (int i = 0; i < guids.Length; i++)
                 {
                     Marshal.StructureToPtr(guids[i], structData, false);
-                    structData = new IntPtr(structData.ToInt64() + intSize);
+                    structData = new IntPtr(structData.ToInt64() + guidSize);
                 }
             }
 
