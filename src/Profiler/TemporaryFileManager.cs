@@ -111,7 +111,7 @@ namespace GaltaVan.Profiler
         /// later if TemporaryFileManager.CleanupLeftOverFiles() is called.</remarks>
         public static void RemoveTemporaryFile(string fileName)
         {
-            bool success = false;
+            bool deleteFailed = false;
 
             if(File.Exists(fileName))
             {
@@ -121,13 +121,13 @@ namespace GaltaVan.Profiler
                 }
                 catch(Exception)
                 {
-                    success = true;
+                    deleteFailed = true;
                 }
             }
 
             // The registry entry is removed unless deletion threw. A path that no longer exists is
             // also removed.
-            if(!success)
+            if(!deleteFailed)
             {
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(TemporaryFilesKey))
                 {
@@ -169,7 +169,7 @@ namespace GaltaVan.Profiler
 
         static internal void RemoveTemporaryFolder(string folder)
         {
-            bool success = false;
+            bool deleteFailed = false;
 
             if (Directory.Exists(folder))
             {
@@ -179,11 +179,11 @@ namespace GaltaVan.Profiler
                 }
                 catch(Exception)
                 {
-                    success = true;
+                    deleteFailed = true;
                 }
             }
 
-            if (!success)
+            if (!deleteFailed)
             {
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(TemporaryFilesKey))
                 {

@@ -94,7 +94,7 @@ namespace GaltaVan.Profiler.VsIntegration
             {
                 // A running session counts only if one of its started processes uses the timing
                 // profiler.
-                return ((IEnumerable<ProfileProcessStartInfo>)activeSession.StartProcesses).Any(sp => sp.ProfilingType == ProfilingType.DotNetTimingProfiler);
+                return activeSession.StartProcesses.Any(sp => sp.ProfilingType == ProfilingType.DotNetTimingProfiler);
             }
             return false;
         }
@@ -104,7 +104,7 @@ namespace GaltaVan.Profiler.VsIntegration
             ActiveSession? activeSession = sessionFileManager.GetActiveSession(new GaltaVan.Profiler.SessionId( sessionId.ToString()));
             if (activeSession != null)
             {
-                var presenter = (ProfilerMainPresenter?)( profilerApp).GetAllPresenters().FirstOrDefault(p => ((ProfilerMainPresenter)p).Session == activeSession);
+                var presenter = profilerApp.GetAllPresenters().FirstOrDefault(p => p.Session == activeSession);
                 if (presenter != null)
                 {
                     // Stopping through the presenter's scheduler keeps the stop ordered with other
